@@ -10,10 +10,9 @@ using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Web.Script.Serialization;
+using Encoder = System.Drawing.Imaging.Encoder;
 using System.Windows.Forms;
 using Windows.Devices.Bluetooth;
-using Windows.Devices.Bluetooth.Rfcomm;
-using Windows.Networking.Sockets;
 using Windows.Storage.Streams;
 
 internal sealed partial class ProgramBook {

@@ -8,9 +8,9 @@ internal static partial class WidgetWords
     /// Outer key is the widget id, inner key a language code, and each array holds group, name and
     /// detail at positions 0, 1 and 2. Adding a language means adding an inner entry per widget; a
     /// widget missing it falls back to English. Ids are matched with the default string comparer,
-    /// so "Media" would not find "media".
+    /// so "Media" would not find "media". Build takes these words over the catalog's.
     /// </summary>
-    private static readonly Dictionary<string, Dictionary<string, string[]>> Table =
+    private static Dictionary<string, Dictionary<string, string[]>> Written =>
         new Dictionary<string, Dictionary<string, string[]>> {
         { "media", new Dictionary<string, string[]> {
             { "en", new[] { "Media", "Media", "What this PC is playing" } },
