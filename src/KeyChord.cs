@@ -73,8 +73,18 @@ sealed class KeyChord {
         /// <summary>
         /// On its own thread so a slow target never holds up the input reader.
         /// </summary>
-        new System.Threading.Thread(() => { try { chord.Run(); } catch { } }) { IsBackground = true }.Start();
+        new System.Threading.Thread(() => { try { Front(path); chord.Run(); } catch { } }) { IsBackground = true }.Start();
         return true;
+    }
+
+    /// <summary>
+    /// Brings the page's program forward, so the chord reaches it and not whatever had focus.
+    /// </summary>
+    static void Front(string path) {
+        IntPtr window = FindWindow(ProgramBook.Executable(path));
+        if (window == IntPtr.Zero) return;
+        ShowWindow(window, 9);
+        SetForegroundWindow(window);
     }
 
     void Run() {
