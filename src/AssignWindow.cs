@@ -185,7 +185,7 @@ sealed class AssignWindow : Form {
     public void Reload() {
         string name = book.ActiveName;
         note.Text = name.Length == 0 ? Tongue.T("Verbinde das Handy. Die Haken gelten für dieses Smartphone.") :
-            Tongue.F("Was auf {0} läuft, wird eingelesen. Gehaltene Taste ist ein Kreis, Doppeltipp schickt mehr zurück. Tiles ziehen oder per Doppelklick ein- und ausbauen.", name);
+            Tongue.F("Was auf %@ läuft, wird eingelesen. Gehaltene Taste ist ein Kreis, Doppeltipp schickt mehr zurück. Tiles ziehen oder per Doppelklick ein- und ausbauen.", name);
         List<AppChoice> apps = ProgramBook.Installed();
         if (!Same(apps)) Rebuild(apps); else SyncChecks();
         FillChosen();

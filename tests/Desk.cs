@@ -43,3 +43,27 @@ static class Desk
         return done();
     }
 }
+
+/// <summary>
+/// The controls a window keeps to itself, as the user reaches them.
+/// </summary>
+static class Inside
+{
+    public static T Get<T>(object owner, string name)
+    {
+        return (T)owner.GetType().GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(owner);
+    }
+
+    public static Button Button(Control owner, string text)
+    {
+        foreach (Control control in owner.Controls) if (control is Button && control.Text == text) return (Button)control;
+        throw new InvalidOperationException("no button " + text);
+    }
+
+    // The pointer at a point of the control, on the screen.
+    public static string At(Control control, System.Drawing.Point point)
+    {
+        var screen = control.PointToScreen(point);
+        return screen.X + " " + screen.Y;
+    }
+}
