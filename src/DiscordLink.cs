@@ -145,7 +145,7 @@ internal static class DiscordLink
     {
         try
         {
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://discord.com/api/oauth2/token");
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(BoardFeed.Address("discordUrl", "https://discord.com") + "/api/oauth2/token");
             request.Method = "POST";
             request.ContentType = "application/x-www-form-urlencoded";
             request.Timeout = 12000;
