@@ -91,6 +91,9 @@ public class ShortcutTests
             var deck = phone.Next("programs", 3000, message => ((ArrayList)message["items"]).Count == 1);
             Assert.Equal("macro:volume-down", ((Dictionary<string, object>)((ArrayList)deck["items"])[0])["id"]);
 
+            Inside.Get<Panel>(widgets, "list").Controls.OfType<CheckBox>().Single(box => box.Text == "Uhr").Checked = true;
+            Assert.NotNull(phone.Next("widgets", 3000, message => ((ArrayList)message["items"]).Cast<Dictionary<string, object>>().Any(item => (string)item["id"] == "clock")));
+
             var language = (ToolStripMenuItem)tray.Menu.Cast<ToolStripItem>().Single(item => item.Text == "Sprache");
             language.DropDownItems.Cast<ToolStripItem>().Single(item => item.Text == "English").PerformClick();
             Desk.Pump(() => false, 300);
