@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Runtime.InteropServices;
 
 /// <summary>
 /// Strings in the order they were added; adding one that is there keeps its place.
@@ -51,9 +50,3 @@ sealed class AppChoice {
   public AppChoice(string name, string path) { Name = name; Path = path; }
   public override string ToString() { return Name; }
 }
-
-/// <summary>
-/// The shell's link object; cast to IShellLinkW and IPersistFile.
-/// </summary>
-[ComImport, Guid("00021401-0000-0000-C000-000000000046")]
-class ShellLink { }

@@ -21,12 +21,14 @@ static class Desk
     // Shows the form and gives it the keyboard, as a window manager would on a click.
     public static void Show(Form form)
     {
+        string title = form.Text;
         form.Text = "target-" + Guid.NewGuid().ToString("N");
         form.StartPosition = FormStartPosition.Manual;
         form.SetBounds(100, 100, 400, 300);
         form.Show();
         Pump(() => false, 500);
         Run("xdotool", "search --name \"^" + form.Text + "$\" windowfocus");
+        form.Text = title;
         Pump(() => false, 300);
     }
 
