@@ -539,6 +539,8 @@ internal sealed class WidgetWindow : Form
                 lastGroup = group;
                 Label head = new Label();
                 head.Text = group;
+                // "Wetter & Himmel" is shown as written, not with H as a mnemonic.
+                head.UseMnemonic = false;
                 head.Font = new Font(Font, FontStyle.Bold);
                 head.ForeColor = SystemColors.GrayText;
                 head.SetBounds(12, y, lineWidth, 22);
@@ -547,6 +549,7 @@ internal sealed class WidgetWindow : Form
             }
             CheckBox check = new CheckBox();
             check.Text = name;
+            check.UseMnemonic = false;
             check.Tag = entry.Id;
             // The box is set before CheckedChanged is attached, so building the list does not fire
             // OnToggle.
