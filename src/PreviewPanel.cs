@@ -27,7 +27,7 @@ sealed class PreviewPanel : Panel {
         DoubleBuffered = true;
         AutoScroll = true;
         BackColor = SystemColors.Window;
-        Resize += (object a, EventArgs b) => Layout2();
+        Resize += (object a, EventArgs b) => Measure();
     }
 
     public void Set(string[] order, string[] titles, Image[] images, int cols, int rows) {
@@ -36,7 +36,7 @@ sealed class PreviewPanel : Panel {
         this.images = images ?? new Image[0];
         this.cols = Math.Max(1, cols);
         this.rows = Math.Max(1, rows);
-        Layout2();
+        Measure();
     }
 
     /// <summary>
@@ -66,7 +66,7 @@ sealed class PreviewPanel : Panel {
         return new Rectangle(x, y, Side, Side);
     }
 
-    void Layout2() {
+    void Measure() {
         AutoScrollMinSize = new Size(0, Pages * (PageHeight + PageGap));
         Invalidate();
     }
