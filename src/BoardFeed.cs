@@ -286,6 +286,7 @@ internal static class BoardFeed
             var players = Names(api, key, friends);
             string title = players.Count > 0 && Text(players[0], "steamid") == self ? Text(players[0], "personaname") : "";
             var playing = new List<string>(); var online = new List<string>(); var offline = new List<string>();
+            int asked = 0;
             foreach (var player in players)
             {
                 if (Text(player, "steamid") == self) continue;
@@ -293,7 +294,7 @@ internal static class BoardFeed
                 if (id == "steam-activity")
                 {
                     // Asks only the first ten friends, to keep the look-up short.
-                    if (lines.Count >= 10) break;
+                    if (asked++ >= 10) break;
                     var recent = List(Get(api + "/IPlayerService/GetRecentlyPlayedGames/v1/?count=1&key=" + Uri.EscapeDataString(key) + "&steamid=" + Text(player, "steamid")), "response", "games");
                     if (recent.Count > 0) lines.Add(name + ": " + Text(recent[0], "name"));
                 }
