@@ -282,7 +282,7 @@ internal static class BoardFeed
             }
             var friends = new List<string> { self };
             foreach (var friend in List(Get(api + "/ISteamUser/GetFriendList/v1/?relationship=friend&key=" + Uri.EscapeDataString(key) + "&steamid=" + self), "friendslist", "friends"))
-                if (friends.Count <= 100) friends.Add(Text(friend, "steamid"));
+                if (friends.Count < 100) friends.Add(Text(friend, "steamid"));
             var players = Names(api, key, friends);
             string title = players.Count > 0 && Text(players[0], "steamid") == self ? Text(players[0], "personaname") : "";
             var playing = new List<string>(); var online = new List<string>(); var offline = new List<string>();
