@@ -31,18 +31,19 @@ internal sealed class PairStore
 
     public bool Contains(string token)
     {
-        lock (tokens) { return !string.IsNullOrEmpty(token) && tokens.Contains(token); }
+        return tokens.Contains(token);
     }
 
     public void Add(string token)
     {
-        if (string.IsNullOrEmpty(token)) { return; }
-        lock (tokens) { tokens.Add(token); Save(); }
+        tokens.Add(token);
+        Save();
     }
 
     public void RemoveAll()
     {
-        lock (tokens) { tokens.Clear(); Save(); }
+        tokens.Clear();
+        Save();
     }
 
     private void Save()

@@ -31,11 +31,11 @@ sealed class PreviewPanel : Panel {
     }
 
     public void Set(string[] order, string[] titles, Image[] images, int cols, int rows) {
-        this.order = order ?? new string[0];
-        this.titles = titles ?? new string[0];
-        this.images = images ?? new Image[0];
-        this.cols = Math.Max(1, cols);
-        this.rows = Math.Max(1, rows);
+        this.order = order;
+        this.titles = titles;
+        this.images = images;
+        this.cols = cols;
+        this.rows = rows;
         Measure();
     }
 
@@ -91,12 +91,11 @@ sealed class PreviewPanel : Panel {
                 Rectangle tile = Tile(i);
                 g.FillRectangle(i == pressed ? SystemBrushes.Highlight : SystemBrushes.Window, tile);
                 g.DrawRectangle(frame, tile);
-                Image image = i < images.Length ? images[i] : null;
+                Image image = images[i];
                 int icon = Math.Min(32, tile.Width / 2);
                 if (image != null) g.DrawImage(image, tile.X + (tile.Width - icon) / 2, tile.Y + tile.Height / 4, icon, icon);
-                string title = i < titles.Length ? titles[i] : "";
                 Rectangle label = new Rectangle(tile.X + 2, tile.Y + tile.Height / 4 + icon + 2, tile.Width - 4, tile.Height - tile.Height / 4 - icon - 4);
-                TextRenderer.DrawText(g, title ?? "", Font, label, SystemColors.ControlText, TextFormatFlags.HorizontalCenter | TextFormatFlags.WordBreak | TextFormatFlags.EndEllipsis);
+                TextRenderer.DrawText(g, titles[i], Font, label, SystemColors.ControlText, TextFormatFlags.HorizontalCenter | TextFormatFlags.WordBreak | TextFormatFlags.EndEllipsis);
             }
         }
     }

@@ -18,7 +18,7 @@ using Windows.Storage.Streams;
 
 namespace Windows.Devices.Bluetooth
 {
-    public enum BluetoothError { Success = 0, RadioNotAvailable = 1, ResourceInUse = 2, DeviceNotConnected = 3, OtherError = 4 }
+    public enum BluetoothError { Success = 0, RadioNotAvailable = 1 }
 
     public sealed class BluetoothDeviceId
     {
@@ -34,7 +34,7 @@ namespace Windows.Devices.Enumeration
 
 namespace Windows.Devices.Bluetooth.Advertisement
 {
-    public enum BluetoothLEAdvertisementPublisherStatus { Created = 0, Waiting = 1, Started = 2, Stopping = 3, Stopped = 4, Aborted = 5 }
+    public enum BluetoothLEAdvertisementPublisherStatus { Waiting = 1, Started = 2, Stopped = 4, Aborted = 5 }
 
     public sealed class BluetoothLEAdvertisement
     {
@@ -72,11 +72,11 @@ namespace Windows.Devices.Bluetooth.Advertisement
 namespace Windows.Devices.Bluetooth.GenericAttributeProfile
 {
     [Flags]
-    public enum GattCharacteristicProperties : uint { None = 0, Broadcast = 1, Read = 2, WriteWithoutResponse = 4, Write = 8, Notify = 16, Indicate = 32 }
-    public enum GattProtectionLevel { Plain = 0, AuthenticationRequired = 1, EncryptionRequired = 2, EncryptionAndAuthenticationRequired = 3 }
+    public enum GattCharacteristicProperties : uint { WriteWithoutResponse = 4, Write = 8, Notify = 16 }
+    public enum GattProtectionLevel { Plain = 0 }
     public enum GattWriteOption { WriteWithResponse = 0, WriteWithoutResponse = 1 }
-    public enum GattCommunicationStatus { Success = 0, Unreachable = 1, ProtocolError = 2, AccessDenied = 3 }
-    public enum GattServiceProviderAdvertisementStatus { Created = 0, Stopped = 1, Started = 2, Aborted = 3, StartedWithoutAllAdvertisementData = 4 }
+    public enum GattCommunicationStatus { Success = 0, Unreachable = 1 }
+    public enum GattServiceProviderAdvertisementStatus { Stopped = 1, Started = 2 }
 
     public sealed class GattServiceProviderAdvertisingParameters
     {

@@ -15,7 +15,7 @@ namespace Windows.Foundation
 
     public interface IAsyncOperation<T>
     {
-        AsyncOperationCompletedHandler<T> Completed { get; set; }
+        AsyncOperationCompletedHandler<T> Completed { set; }
         AsyncStatus Status { get; }
         T GetResults();
     }
@@ -37,7 +37,6 @@ namespace Windows.Foundation
 
         public AsyncOperationCompletedHandler<T> Completed
         {
-            get { lock (gate) return completed; }
             set { lock (gate) completed = value; if (Task.IsCompleted) Fire(); }
         }
 

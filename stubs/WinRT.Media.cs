@@ -13,7 +13,7 @@ using Windows.Storage.Streams;
 
 namespace Windows.Media.Control
 {
-    public enum GlobalSystemMediaTransportControlsSessionPlaybackStatus { Closed = 0, Opened = 1, Changing = 2, Stopped = 3, Playing = 4, Paused = 5 }
+    public enum GlobalSystemMediaTransportControlsSessionPlaybackStatus { Playing = 4, Paused = 5 }
 
     public sealed class GlobalSystemMediaTransportControlsSessionPlaybackInfo
     {

@@ -7,10 +7,7 @@ using Windows.Foundation;
 
 namespace Windows.Storage.Streams
 {
-    public interface IBuffer
-    {
-        uint Length { get; }
-    }
+    public interface IBuffer { }
 
     public interface IInputStream { }
 
@@ -29,7 +26,6 @@ namespace Windows.Storage.Streams
     {
         public readonly byte[] Bytes;
         public ByteBuffer(byte[] bytes) { Bytes = bytes ?? new byte[0]; }
-        public uint Length { get { return (uint)Bytes.Length; } }
     }
 
     /// <summary>A read-only stream over bytes, as a thumbnail reference opens it.</summary>
