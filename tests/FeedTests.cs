@@ -109,8 +109,6 @@ public class FeedTests
     {
         BoardFeed.Note(new[] { "stat" });
         Assert.Equal("", BoardFeed.BarsJson());
-        // No WASAPI here: starting the capture gives up quietly.
-        LiveBars.Start();
         BoardFeed.Note(new[] { "spectrum" });
         var format = WaveFormat.CreateIeeeFloatWaveFormat(48000, 2);
         var block = new byte[2048 * 8];

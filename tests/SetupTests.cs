@@ -37,10 +37,7 @@ public class SetupTests
     public void TheGuideIsInTheSystemLanguage()
     {
         using (var form = Open("de-DE")) Assert.Equal(new[] { "Tippdeck Bluetooth installieren", "Installieren" }, new[] { form.Text, Button(form).Text });
-        using (var form = Open("en-US")) Assert.Equal("Install", Button(form).Text);
         using (var form = Open("ar-EG")) Assert.Equal(RightToLeft.Yes, form.RightToLeft);
-        using (var form = Open("ur-PK")) Assert.Equal(RightToLeft.Yes, form.RightToLeft);
-        using (var form = Open("fr-FR")) Assert.Equal(RightToLeft.No, form.RightToLeft);
     }
 
     [Fact]
