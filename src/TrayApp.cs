@@ -44,7 +44,7 @@ internal sealed class TrayApp : ApplicationContext
     private volatile int shareStats;
     private int gaugeStarted;
 
-    private readonly Queue<byte[]> outbound = new Queue<byte[]>();
+    private readonly Queue<KeyValuePair<byte[], string>> outbound = new Queue<KeyValuePair<byte[], string>>();
     private byte nextId = 1;
     private string problem = "";
 
@@ -512,7 +512,7 @@ internal sealed class TrayApp : ApplicationContext
             // als geschlossenes Ganzes übergeben.
             if (request.Offset == 0)
             {
-                payload = Push(bytes);
+                lock (boxes) { payload = Push(bytes); }
             }
         }
         catch { }
@@ -543,6 +543,10 @@ internal sealed class TrayApp : ApplicationContext
         catch
         {
             return;
+        }
+        if (message == null)
+        {
+            return;   // der JSON-Wert null
         }
         string kind = Field(message, "t");
 
@@ -611,7 +615,7 @@ internal sealed class TrayApp : ApplicationContext
             }
             Reply(issued != null
                 ? "{\"t\":\"paired\",\"token\":" + Quote(issued) + ",\"name\":" + Quote(shownName) + ",\"host\":" + Quote(programs.Host) + "}"
-                : "{\"t\":\"sent\",\"id\":\"pair\",\"ok\":false}");
+                : "{\"t\":\"sent\",\"id\":\"pair\",\"ok\":false}", false, Volatile.Read(ref programEpoch), device);
             return;
         }
 
@@ -698,7 +702,8 @@ internal sealed class TrayApp : ApplicationContext
     }
 
     // Das Größenlimit des Partners steht erst nach der Anmeldung fest, darum rechnet die Pumpe unterwegs nach.
-    private void Reply(string text, bool dropWaiting, int epoch)
+    // Mit device geht die Nachricht nur an dieses Telefon, sonst an alle.
+    private void Reply(string text, bool dropWaiting, int epoch, string device = null)
     {
         if (notify == null || string.IsNullOrEmpty(text))
         {
@@ -744,7 +749,7 @@ internal sealed class TrayApp : ApplicationContext
                 {
                     Buffer.BlockCopy(bytes, index, piece, 5, take);
                 }
-                outbound.Enqueue(piece);
+                outbound.Enqueue(new KeyValuePair<byte[], string>(piece, device));
                 index += take;
             }
         }
@@ -763,7 +768,7 @@ internal sealed class TrayApp : ApplicationContext
         {
             while (notify != null && Volatile.Read(ref sendBroken) == 0)
             {
-                byte[] piece;
+                KeyValuePair<byte[], string> piece;
                 lock (outbound)
                 {
                     if (outbound.Count == 0)
@@ -773,8 +778,16 @@ internal sealed class TrayApp : ApplicationContext
                     piece = outbound.Dequeue();
                 }
                 var writer = new DataWriter();
-                writer.WriteBytes(piece);
-                var results = await notify.NotifyValueAsync(writer.DetachBuffer()).AsTask().ConfigureAwait(false);
+                writer.WriteBytes(piece.Key);
+                GattSubscribedClient only = null;
+                foreach (GattSubscribedClient client in notify.SubscribedClients)
+                {
+                    if (client.Session.DeviceId.Id == piece.Value) { only = client; }
+                }
+                // Der Schlüssel einer Kopplung geht nur an das Telefon, das den Code eingegeben hat.
+                var results = piece.Value == null
+                    ? await notify.NotifyValueAsync(writer.DetachBuffer()).AsTask().ConfigureAwait(false)
+                    : only == null ? null : new[] { await notify.NotifyValueAsync(writer.DetachBuffer(), only).AsTask().ConfigureAwait(false) };
                 if (results != null)
                 {
                     foreach (var r in results)
@@ -874,7 +887,13 @@ internal sealed class TrayApp : ApplicationContext
             pump.BeginInvoke((Action)RefreshMenu);
             return;
         }
+        ContextMenuStrip old = icon.ContextMenuStrip;
         icon.ContextMenuStrip = BuildMenu();
+        if (old != null)
+        {
+            // Erst nach dem Klick, der gerade noch im alten Menü läuft.
+            pump.BeginInvoke((Action)old.Dispose);
+        }
     }
 
     private string L(string de, string en)

@@ -183,6 +183,12 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
             return AsyncOp<IReadOnlyList<GattClientNotificationResult>>.Done(results);
         }
 
+        public IAsyncOperation<GattClientNotificationResult> NotifyValueAsync(IBuffer value, GattSubscribedClient client)
+        {
+            bool taken = client.Take(((ByteBuffer)value).Bytes);
+            return AsyncOp<GattClientNotificationResult>.Done(new GattClientNotificationResult { Status = taken ? GattCommunicationStatus.Success : GattCommunicationStatus.Unreachable });
+        }
+
         internal void Subscribe(GattSubscribedClient client, bool on)
         {
             lock (clients) { if (on) clients.Add(client); else clients.Remove(client); }

@@ -37,10 +37,13 @@ public class LinkTests
         string token;
         using (var tray = new Tray())
         using (var phone = tray.Connect())
+        using (var other = tray.Connect())
         {
             Assert.NotNull(phone.Ask("{\"t\":\"hello\",\"phone\":\"p1\",\"token\":\"made-up\"}", "needPair"));
             token = phone.Pair(tray, "p1");
             Assert.Equal(36, token.Length);
+            // The token goes to the phone that typed the code, not to another one in reach.
+            Assert.Null(other.Next("paired", 500));
             var ready = phone.Ask("{\"t\":\"hello\",\"phone\":\"p1\",\"token\":\"" + token + "\"}", "ready");
             Assert.True(ready.ContainsKey("name") && ready.ContainsKey("host"));
             // A paired phone gets the PC's figures every two seconds.
