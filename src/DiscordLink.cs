@@ -60,9 +60,11 @@ internal static class DiscordLink
                 if (token.Length == 0) { lock (gate) { title = "Discord"; detail = Tongue.T("Bitte in Discord bestätigen"); } return; }
                 WidgetSetup.Write("discordToken", token);
             }
-            string who = Dig(Command(socket, "{\"cmd\":\"AUTHENTICATE\",\"nonce\":\"2\",\"args\":{\"access_token\":" + BoardFeed.Quote(token) + "}}", "AUTHENTICATE", 8), "data", "user", "username");
-            // A rejected stored token is erased so the next run starts authorisation again.
-            if (who.Length == 0) { WidgetSetup.Write("discordToken", ""); lock (gate) { title = "Discord"; detail = Tongue.T("Bitte in Discord bestätigen"); } return; }
+            Dictionary<string, object> answer = Command(socket, "{\"cmd\":\"AUTHENTICATE\",\"nonce\":\"2\",\"args\":{\"access_token\":" + BoardFeed.Quote(token) + "}}", "AUTHENTICATE", 8);
+            string who = Dig(answer, "data", "user", "username");
+            // A stored token the client rejected is erased so the next run starts authorisation
+            // again; without an answer it is kept.
+            if (who.Length == 0) { if (answer != null) WidgetSetup.Write("discordToken", ""); lock (gate) { title = "Discord"; detail = Tongue.T("Bitte in Discord bestätigen"); } return; }
             string channel = Dig(Command(socket, "{\"cmd\":\"GET_SELECTED_VOICE_CHANNEL\",\"nonce\":\"3\",\"args\":{}}", "GET_SELECTED_VOICE_CHANNEL", 6), "data", "name");
             lock (gate) { title = who; detail = channel.Length == 0 ? Tongue.T("Nicht im Sprachkanal") : channel; }
         }
@@ -112,9 +114,11 @@ internal static class DiscordLink
                 WebSocketReceiveResult part;
                 do
                 {
-                    // The deadline is checked only between messages; this blocking receive is not
-                    // bounded by it.
-                    part = socket.ReceiveAsync(new ArraySegment<byte>(buffer), System.Threading.CancellationToken.None).Result;
+                    // The receive is bounded by the same deadline; on timeout the caller's finally
+                    // aborts the socket.
+                    var receiving = socket.ReceiveAsync(new ArraySegment<byte>(buffer), System.Threading.CancellationToken.None);
+                    if (!receiving.Wait(Math.Max(0, (int)(until - DateTime.UtcNow).TotalMilliseconds))) return null;
+                    part = receiving.Result;
                     if (part.MessageType == WebSocketMessageType.Close) return null;
                     text.Append(Encoding.UTF8.GetString(buffer, 0, part.Count));
                 } while (!part.EndOfMessage);
