@@ -132,6 +132,8 @@ internal sealed class ShortcutWindow : Form
     private void Reload()
     {
         List<ShortcutDeck> decks = book.Decks();
+        // Clearing the list may raise SelectPage, which empties selected, so the id is read first.
+        string wanted = selected;
         pages.Items.Clear();
         // Falls back to the first page when the remembered id is gone, e.g. after that page was
         // removed.
@@ -139,7 +141,7 @@ internal sealed class ShortcutWindow : Form
         for (int i = 0; i < decks.Count; i++)
         {
             pages.Items.Add(new DeckRow(decks[i]));
-            if (decks[i].Id == selected) keep = i;
+            if (decks[i].Id == wanted) keep = i;
         }
         if (pages.Items.Count == 0)
         {
