@@ -519,6 +519,14 @@ internal sealed class WidgetWindow : Form
 
     private void BuildList()
     {
+        // The old rows are disposed, each heading with its own bold font.
+        for (int i = list.Controls.Count - 1; i >= 0; i--)
+        {
+            Control old = list.Controls[i];
+            Font own = old.Font == list.Font ? null : old.Font;
+            old.Dispose();
+            if (own != null) own.Dispose();
+        }
         list.Controls.Clear();
         string filter = (search.Text ?? "").Trim().ToLowerInvariant();
         int y = 8;

@@ -61,7 +61,9 @@ public class WidgetWindowTests
             var list = Inside.Get<Panel>(window, "list");
             Assert.Equal("Time", list.Controls[0].Text);
             Assert.Equal("Uhr", list.Controls[1].Text);
+            Control heading = list.Controls[0];
             Inside.Get<TextBox>(window, "search").Text = "wetter";
+            Assert.True(heading.IsDisposed);
             Assert.Equal(new[] { "Wetter", "Sonne & Mond", "Moon" }, list.Controls.OfType<CheckBox>().Select(box => box.Text).ToArray());
             Inside.Get<TextBox>(window, "search").Text = "";
 
