@@ -498,18 +498,18 @@ sb.Append("],\"cols\":").Append(Columns).Append(",\"rows\":").Append(Rows).Appen
     var ph = new Dictionary<string, object>();
     string a; int cols, rs;
     lock (gate) {
-      // Everything is copied under the lock and the file is written outside it. DeckPayload takes
-      // the lock on its own.
+      // Everything is copied and written under the lock, so an older copy never lands after a
+      // newer one. DeckPayload takes the lock on its own.
       map = new Dictionary<string, string>(paths); order = enabled.ToArray(); a = active; cols = Columns; rs = Rows;
       foreach (var kv in phones) ph[kv.Key] = new Dictionary<string, object>
         { { "name", kv.Value.Name ?? "" }, { "enabled", kv.Value.Enabled.ToArray() } };
-    }
 var root = new Dictionary<string, object> {
   { "paths", map }, { "enabled", order }, { "active", a }, { "phones", ph },
   { "columns", cols }, { "rows", rs }, { "decks", DeckPayload() }
 };
-    // Write errors are swallowed, and the in-memory state stays as it is.
-    try { File.WriteAllText(file, new JavaScriptSerializer().Serialize(root)); } catch { }
+      // Write errors are swallowed, and the in-memory state stays as it is.
+      try { File.WriteAllText(file, new JavaScriptSerializer().Serialize(root)); } catch { }
+    }
   }
 
   public static Image ListIcon(string path) {
@@ -722,7 +722,7 @@ var root = new Dictionary<string, object> {
   static Bitmap CopyIcon(IntPtr hbitmap) {
     BitmapInfo info; GetObject(hbitmap, Marshal.SizeOf(typeof(BitmapInfo)), out info);
     if (info.Bits == IntPtr.Zero || info.BitsPixel != 32 || info.Width <= 0 || info.Height <= 0)
-      return new Bitmap(Image.FromHbitmap(hbitmap));
+      using (Image made = Image.FromHbitmap(hbitmap)) return new Bitmap(made);
     var output = new Bitmap(info.Width, info.Height, PixelFormat.Format32bppArgb);
     var rect = new Rectangle(0, 0, output.Width, output.Height);
     var data = output.LockBits(rect, ImageLockMode.ReadWrite, PixelFormat.Format32bppArgb);

@@ -53,28 +53,32 @@ internal static class WidgetSetup
         }
     }
 
-    public static void Write(string key, string value)
+    /// <summary>
+    /// False when the file could not be written; the value still holds until the program ends.
+    /// </summary>
+    public static bool Write(string key, string value)
     {
         Dictionary<string, string> copy;
         lock (gate)
         {
             // Null is stored as "" to keep the never-null rule of Read.
             values[key] = value ?? "";
-            // A snapshot taken under the lock lets serializing and disk access run outside it
-            // without the dictionary changing underneath.
+            // The snapshot is written under the same lock, so an older one never lands after a
+            // newer one.
             copy = new Dictionary<string, string>(values);
+            try
+            {
+                string dir = Path.Combine(Environment.GetFolderPath(
+                    Environment.SpecialFolder.ApplicationData), "Tippdeck");
+                // Needed on first run, when the folder does not exist yet; it does nothing if the
+                // folder is already there.
+                Directory.CreateDirectory(dir);
+                File.WriteAllText(Path.Combine(dir, "sources.json"),
+                    new JavaScriptSerializer().Serialize(copy));
+                return true;
+            }
+            catch { return false; }
         }
-        try
-        {
-            string dir = Path.Combine(Environment.GetFolderPath(
-                Environment.SpecialFolder.ApplicationData), "Tippdeck");
-            // Needed on first run, when the folder does not exist yet; it does nothing if the
-            // folder is already there.
-            Directory.CreateDirectory(dir);
-            File.WriteAllText(Path.Combine(dir, "sources.json"),
-                new JavaScriptSerializer().Serialize(copy));
-        }
-        catch { }
     }
 }
 
@@ -114,8 +118,7 @@ internal static class WidgetAccess
             Tongue.T("Stadt"), ref current, false)) return false;
         // An empty city counts as a cancel, and nothing is written.
         if (current.Length == 0) return false;
-        WidgetSetup.Write("place", current);
-        return true;
+        return WidgetSetup.Write("place", current);
     }
 
     static bool AskFolder()
@@ -125,8 +128,7 @@ internal static class WidgetAccess
             dialog.Description = Tongue.T("Ordner für den Fotorahmen");
             if (dialog.ShowDialog() != DialogResult.OK) return false;
             if (string.IsNullOrEmpty(dialog.SelectedPath)) return false;
-            WidgetSetup.Write("folder", dialog.SelectedPath);
-            return true;
+            return WidgetSetup.Write("folder", dialog.SelectedPath);
         }
     }
 
@@ -142,8 +144,8 @@ internal static class WidgetAccess
         // gets out of step.
         if (id.Length == 0 || secret.Length == 0) return false;
         WidgetSetup.Write("discordId", id);
-        WidgetSetup.Write("discordSecret", secret);
-        return true;
+        // Each write saves every value, so the last one tells whether both are on disk.
+        return WidgetSetup.Write("discordSecret", secret);
     }
 
     static bool AskSteam()
@@ -156,8 +158,7 @@ internal static class WidgetAccess
         // Same all-or-nothing rule as for Discord, shared by all three Steam widgets.
         if (key.Length == 0 || steam.Length == 0) return false;
         WidgetSetup.Write("steamKey", key);
-        WidgetSetup.Write("steamId", steam);
-        return true;
+        return WidgetSetup.Write("steamId", steam);
     }
 
     static bool Ask(string title, string note, string first,
