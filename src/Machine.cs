@@ -44,8 +44,9 @@ internal static class Machine
         cpuC = -1;
         try
         {
-            ManagementObjectSearcher search = new ManagementObjectSearcher("root\\wmi", "SELECT CurrentTemperature FROM MSAcpi_ThermalZoneTemperature");
-            foreach (ManagementBaseObject entry in search.Get())
+            using (ManagementObjectSearcher search = new ManagementObjectSearcher("root\\wmi", "SELECT CurrentTemperature FROM MSAcpi_ThermalZoneTemperature"))
+            using (ManagementObjectCollection found = search.Get())
+            foreach (ManagementBaseObject entry in found)
             {
                 double kelvin = Convert.ToDouble(((ManagementObject)entry)["CurrentTemperature"]);
                 // Readings above 200 are taken as tenths of a kelvin, so 3132 becomes 40.05 °C.
@@ -334,6 +335,8 @@ internal static class Machine
             shown++;
         }
         answer.Append(']');
+        // Every process of the snapshot lets go of its handle now, not at finalization.
+        foreach (Process process in all) process.Dispose();
         return answer.ToString();
     }
 
@@ -388,11 +391,13 @@ internal static class Machine
             info.CreateNoWindow = true;
             info.UseShellExecute = false;
             info.RedirectStandardOutput = true;
-            Process process = Process.Start(info);
-            if (process == null) return "";
-            // A hung child is killed after the timeout and treated as no output.
-            if (!process.WaitForExit(milliseconds)) { try { process.Kill(); } catch { } return ""; }
-            return process.StandardOutput.ReadToEnd();
+            using (Process process = Process.Start(info))
+            {
+                if (process == null) return "";
+                // A hung child is killed after the timeout and treated as no output.
+                if (!process.WaitForExit(milliseconds)) { try { process.Kill(); } catch { } return ""; }
+                return process.StandardOutput.ReadToEnd();
+            }
         }
         catch { return ""; }
     }

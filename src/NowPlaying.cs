@@ -163,21 +163,26 @@ internal static class NowPlaying
         try
         {
             if (props.Thumbnail == null) return null;
-            IRandomAccessStreamWithContentType stream = Wait(props.Thumbnail.OpenReadAsync(), 800);
-            // Sizes above 6,000,000 bytes are refused, which also keeps the cast to int below safe
-            // for the buffer size.
-            if (stream == null || stream.Size == 0 || stream.Size > 6000000) return null;
-            int count = (int)stream.Size;
-            DataReader reader = new DataReader(stream);
-            DataReaderLoadOperation load = reader.LoadAsync((uint)count);
-            ManualResetEvent done = new ManualResetEvent(false);
-            load.Completed = delegate(IAsyncOperation<uint> a, AsyncStatus b) { try { done.Set(); } catch { } };
-            // Reading is abandoned if loading takes more than 800 ms, so one packet never blocks
-            // much longer than the media property wait.
-            if (!done.WaitOne(800) || load.Status != AsyncStatus.Completed) return null;
-            byte[] raw = new byte[count];
-            reader.ReadBytes(raw);
-            return Jpeg(raw);
+            // The stream and the reader are closed on every way out.
+            using (IRandomAccessStreamWithContentType stream = Wait(props.Thumbnail.OpenReadAsync(), 800))
+            {
+                // Sizes above 6,000,000 bytes are refused, which also keeps the cast to int below
+                // safe for the buffer size.
+                if (stream == null || stream.Size == 0 || stream.Size > 6000000) return null;
+                int count = (int)stream.Size;
+                using (DataReader reader = new DataReader(stream))
+                {
+                    DataReaderLoadOperation load = reader.LoadAsync((uint)count);
+                    ManualResetEvent done = new ManualResetEvent(false);
+                    load.Completed = delegate(IAsyncOperation<uint> a, AsyncStatus b) { try { done.Set(); } catch { } };
+                    // Reading is abandoned if loading takes more than 800 ms, so one packet never
+                    // blocks much longer than the media property wait.
+                    if (!done.WaitOne(800) || load.Status != AsyncStatus.Completed) return null;
+                    byte[] raw = new byte[count];
+                    reader.ReadBytes(raw);
+                    return Jpeg(raw);
+                }
+            }
         }
         catch { return null; }
     }
@@ -244,10 +249,9 @@ internal static class NowPlaying
             byte[] jpeg = FetchCover(title, artist) ?? new byte[0];
             lock (gate)
             {
-                coverPending = false;
                 // A fetch that finishes after the track changed is dropped, since coverKey now
-                // names a different artist and title.
-                if (coverKey == key) coverJpeg = jpeg;
+                // names a different artist and title, whose fetch is still pending.
+                if (coverKey == key) { coverPending = false; coverJpeg = jpeg; }
             }
         });
     }

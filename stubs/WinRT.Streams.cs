@@ -9,7 +9,7 @@ namespace Windows.Storage.Streams
 {
     public interface IBuffer { }
 
-    public interface IInputStream { }
+    public interface IInputStream : IDisposable { }
 
     public interface IRandomAccessStreamWithContentType : IInputStream
     {
@@ -34,6 +34,7 @@ namespace Windows.Storage.Streams
         public readonly byte[] Bytes;
         public ByteStream(byte[] bytes) { Bytes = bytes ?? new byte[0]; }
         public ulong Size { get { return (ulong)Bytes.Length; } }
+        public void Dispose() { }   // an array holds nothing to close
     }
 
     public sealed class DataReaderLoadOperation : AsyncOp<uint>
@@ -41,7 +42,7 @@ namespace Windows.Storage.Streams
         public DataReaderLoadOperation(Task<uint> task) : base(task) { }
     }
 
-    public sealed class DataReader
+    public sealed class DataReader : IDisposable
     {
         readonly List<byte> pending = new List<byte>();
         readonly ByteStream source;
@@ -77,6 +78,8 @@ namespace Windows.Storage.Streams
             pending.CopyTo(0, value, 0, value.Length);
             pending.RemoveRange(0, value.Length);
         }
+
+        public void Dispose() { pending.Clear(); }
     }
 
     public sealed class DataWriter
