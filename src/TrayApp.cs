@@ -780,9 +780,12 @@ internal sealed class TrayApp : ApplicationContext
                 var writer = new DataWriter();
                 writer.WriteBytes(piece.Key);
                 GattSubscribedClient only = null;
-                foreach (GattSubscribedClient client in notify.SubscribedClients)
+                if (piece.Value != null)
                 {
-                    if (client.Session.DeviceId.Id == piece.Value) { only = client; }
+                    foreach (GattSubscribedClient client in notify.SubscribedClients)
+                    {
+                        if (client.Session.DeviceId.Id == piece.Value) { only = client; }
+                    }
                 }
                 // Der Schlüssel einer Kopplung geht nur an das Telefon, das den Code eingegeben hat.
                 var results = piece.Value == null

@@ -58,14 +58,12 @@ internal static class WidgetSetup
     /// </summary>
     public static bool Write(string key, string value)
     {
-        Dictionary<string, string> copy;
         lock (gate)
         {
             // Null is stored as "" to keep the never-null rule of Read.
             values[key] = value ?? "";
-            // The snapshot is written under the same lock, so an older one never lands after a
+            // The file is written under the same lock, so an older state never lands after a
             // newer one.
-            copy = new Dictionary<string, string>(values);
             try
             {
                 string dir = Path.Combine(Environment.GetFolderPath(
@@ -74,7 +72,7 @@ internal static class WidgetSetup
                 // folder is already there.
                 Directory.CreateDirectory(dir);
                 File.WriteAllText(Path.Combine(dir, "sources.json"),
-                    new JavaScriptSerializer().Serialize(copy));
+                    new JavaScriptSerializer().Serialize(values));
                 return true;
             }
             catch { return false; }
