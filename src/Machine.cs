@@ -314,10 +314,10 @@ internal static class Machine
         // Operands are swapped so the list sorts largest working set first; the top 6 are sent.
         list.Sort(delegate(Process left, Process right)
         {
-            long firstSize = 0, secondSize = 0;
-            try { firstSize = right.WorkingSet64; } catch { }
-            try { secondSize = left.WorkingSet64; } catch { }
-            return firstSize.CompareTo(secondSize);
+            long rightSize = 0, leftSize = 0;
+            try { rightSize = right.WorkingSet64; } catch { }
+            try { leftSize = left.WorkingSet64; } catch { }
+            return rightSize.CompareTo(leftSize);
         });
         StringBuilder answer = new StringBuilder("[");
         int shown = 0;

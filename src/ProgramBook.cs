@@ -97,9 +97,9 @@ internal sealed partial class ProgramBook {
       // half-valid pair is never kept.
       if (Columns < 2 || Columns > 4 || Rows < 2 || Rows > 5) { Columns = 2; Rows = 3; }
       if (root.ContainsKey("decks")) {
-        var keeps = root["decks"] as ArrayList;
-        if (keeps != null) foreach (var keepObject in keeps) {
-          var deckBody = keepObject as Dictionary<string, object>;
+        var deckList = root["decks"] as ArrayList;
+        if (deckList != null) foreach (var deckObject in deckList) {
+          var deckBody = deckObject as Dictionary<string, object>;
           if (deckBody == null) continue;
           string deckId = deckBody.ContainsKey("id") ? Convert.ToString(deckBody["id"]) ?? "" : "";
           string deckName = deckBody.ContainsKey("name") ? (Convert.ToString(deckBody["name"]) ?? "").Trim() : "";
@@ -286,7 +286,7 @@ decks.Add(deck);
     string[] chosen = Chosen(phone);
     string key = PhoneKey(phone);
     var sent = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-    lock (gate) { HashSet<string> have; if (sentIcons.TryGetValue(key, out have)) foreach (var have2 in have) sent.Add(have2); }
+    lock (gate) { HashSet<string> have; if (sentIcons.TryGetValue(key, out have)) foreach (var cacheKey in have) sent.Add(cacheKey); }
     var jobs = new List<IconJob>();
     // A program's path serves as its cache key, its item id and its icon source.
     foreach (string path in chosen) jobs.Add(new IconJob { Cache = path, Payload = path, File = path, Symbol = "" });
@@ -412,9 +412,9 @@ sb.Append("],\"cols\":").Append(Columns).Append(",\"rows\":").Append(Rows).Appen
     try { files = Directory.GetFiles(folder, "*.lnk"); } catch { return; }
     foreach (string link in files) {
       string name = Path.GetFileNameWithoutExtension(link);
-      string test = name.ToLowerInvariant();
+      string lower = name.ToLowerInvariant();
       // Uninstall shortcuts are left out by their file name.
-      if (test.Contains("uninstall") || test.Contains("deinstall")) continue;
+      if (lower.Contains("uninstall") || lower.Contains("deinstall")) continue;
       if (seen.Add(name)) list.Add(new AppChoice(name, link));
     }
     string[] dirs;
@@ -430,13 +430,13 @@ sb.Append("],\"cols\":").Append(Columns).Append(",\"rows\":").Append(Rows).Appen
   /// </summary>
   List<ShortcutDeck> DeckSnapshot() {
   lock (gate) {
-    var out2 = new List<ShortcutDeck>();
+    var copies = new List<ShortcutDeck>();
     foreach (var d in decks) {
       var c = new ShortcutDeck { Id = d.Id, Name = d.Name, App = d.App };
       foreach (var k in d.Keys) c.Keys.Add(new ShortcutKey { Id = k.Id, Title = k.Title, Chord = k.Chord, Symbol = k.Symbol });
-      out2.Add(c);
+      copies.Add(c);
     }
-    return out2;
+    return copies;
   }
 }
 
@@ -494,18 +494,15 @@ sb.Append("],\"cols\":").Append(Columns).Append(",\"rows\":").Append(Rows).Appen
   }
 
   void Save() {
-    Dictionary<string, string> map; string[] order;
-    var ph = new Dictionary<string, object>();
-    string a; int cols, rs;
+    var phoneMap = new Dictionary<string, object>();
     lock (gate) {
-      // Everything is copied and written under the lock, so an older copy never lands after a
+      // Everything is read and written under the lock, so an older state never lands after a
       // newer one. DeckPayload takes the lock on its own.
-      map = new Dictionary<string, string>(paths); order = enabled.ToArray(); a = active; cols = Columns; rs = Rows;
-      foreach (var kv in phones) ph[kv.Key] = new Dictionary<string, object>
+      foreach (var kv in phones) phoneMap[kv.Key] = new Dictionary<string, object>
         { { "name", kv.Value.Name ?? "" }, { "enabled", kv.Value.Enabled.ToArray() } };
 var root = new Dictionary<string, object> {
-  { "paths", map }, { "enabled", order }, { "active", a }, { "phones", ph },
-  { "columns", cols }, { "rows", rs }, { "decks", DeckPayload() }
+  { "paths", paths }, { "enabled", enabled.ToArray() }, { "active", active }, { "phones", phoneMap },
+  { "columns", Columns }, { "rows", Rows }, { "decks", DeckPayload() }
 };
       // Write errors are swallowed, and the in-memory state stays as it is.
       try { File.WriteAllText(file, new JavaScriptSerializer().Serialize(root)); } catch { }
@@ -599,7 +596,7 @@ var root = new Dictionary<string, object> {
   }
 
   static Bitmap LargeIcon(string path) {
-    string @file; int index;
+    string file; int index;
     ShortcutIcon(path, out file, out index);
 
     // Match the desktop icon first; fall back to the shell image.

@@ -88,15 +88,15 @@ internal sealed class ShortcutWindow : Form
     /// </summary>
     private void Place(Button add, Button place, Button symbol, Button removeKey, Button removePage)
     {
-        const int top = 16, right = 16;
+        const int top = 16, margin = 16;
         int w = ClientSize.Width, h = ClientSize.Height;
-        apps.SetBounds(right, top, 240, 28);
+        apps.SetBounds(margin, top, 240, 28);
         pageName.SetBounds(264, top, 200, 28);
         add.SetBounds(472, top - 2, 140, 30);
-        pages.SetBounds(right, 56, 220, Math.Max(120, h - 112));
-        removePage.SetBounds(right, h - 46, 140, 30);
+        pages.SetBounds(margin, 56, 220, Math.Max(120, h - 112));
+        removePage.SetBounds(margin, h - 46, 140, 30);
         int left = 252;
-        int width = w - right - left;
+        int width = w - margin - left;
         keys.SetBounds(left, 56, Math.Max(120, width), Math.Max(80, h - 250));
         well.SetBounds(left, keys.Bottom + 10, keys.Width, 44);
         title.SetBounds(left, well.Bottom + 8, keys.Width, 28);

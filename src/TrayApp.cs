@@ -231,28 +231,28 @@ internal sealed class TrayApp : ApplicationContext
                 CharacteristicProperties = GattCharacteristicProperties.WriteWithoutResponse | GattCharacteristicProperties.Write,
                 WriteProtectionLevel = GattProtectionLevel.Plain
             };
-            var made = await created.ServiceProvider.Service.CreateCharacteristicAsync(WriteId, parameters);
-            if (made.Error != BluetoothError.Success || made.Characteristic == null)
+            var writeResult = await created.ServiceProvider.Service.CreateCharacteristicAsync(WriteId, parameters);
+            if (writeResult.Error != BluetoothError.Success || writeResult.Characteristic == null)
             {
                 problem = "Bluetooth lässt sich nicht öffnen.";
                 RefreshMenu();
                 return;
             }
-            made.Characteristic.WriteRequested += OnWrite;
+            writeResult.Characteristic.WriteRequested += OnWrite;
 
             var notifyParameters = new GattLocalCharacteristicParameters
             {
                 CharacteristicProperties = GattCharacteristicProperties.Notify,
                 ReadProtectionLevel = GattProtectionLevel.Plain
             };
-            var made2 = await created.ServiceProvider.Service.CreateCharacteristicAsync(NotifyId, notifyParameters);
-            if (made2.Error != BluetoothError.Success || made2.Characteristic == null)
+            var notifyResult = await created.ServiceProvider.Service.CreateCharacteristicAsync(NotifyId, notifyParameters);
+            if (notifyResult.Error != BluetoothError.Success || notifyResult.Characteristic == null)
             {
                 problem = "Bluetooth lässt sich nicht öffnen.";
                 RefreshMenu();
                 return;
             }
-            notify = made2.Characteristic;
+            notify = notifyResult.Characteristic;
             provider = created.ServiceProvider;
             notify.SubscribedClientsChanged += delegate(GattLocalCharacteristic sender, object args)
             {
@@ -297,18 +297,18 @@ internal sealed class TrayApp : ApplicationContext
                             try { Reply(Machine.Json()); } catch { }
                             try
                             {
-                                string tempo = NowPlaying.Json();
-                                if (!string.IsNullOrEmpty(tempo)) { Reply(tempo); }
+                                string playing = NowPlaying.Json();
+                                if (!string.IsNullOrEmpty(playing)) { Reply(playing); }
                             }
                             catch { }
                             try
                             {
-                                List<string> ask = new List<string>();
+                                List<string> placedIds = new List<string>();
                                 foreach (WidgetPlace place in WidgetBook.Shared.Copy())
                                 {
-                                    ask.Add(place.Id);
+                                    placedIds.Add(place.Id);
                                 }
-                                BoardFeed.Note(ask);
+                                BoardFeed.Note(placedIds);
                                 Reply(BoardFeed.Json());
                             }
                             catch { }
