@@ -69,9 +69,7 @@ sealed class AssignWindow : Form {
         emptyRight.ForeColor = SystemColors.GrayText;
         emptyRight.TextAlign = ContentAlignment.MiddleCenter;
 
-        /// <summary>
-        /// Details view without a header strip: one row per program with its icon and name.
-        /// </summary>
+        // Details view without a header strip: one row per program with its icon and name.
         PrepareList(left, true);
         PrepareList(right, false);
 
@@ -95,9 +93,7 @@ sealed class AssignWindow : Form {
         leftCard.Controls.Add(left); leftCard.Controls.Add(leftTitle); leftCard.Controls.Add(emptyLeft);
         rightCard.Controls.Add(right); rightCard.Controls.Add(rightTitle); rightCard.Controls.Add(countLabel);
         rightCard.Controls.Add(emptyRight); rightCard.Controls.Add(removeButton);
-        /// <summary>
-        /// The preview took the flat list's place. It is still built and laid out, just not shown.
-        /// </summary>
+        // The preview took the flat list's place. It is still built and laid out, just not shown.
         right.Visible = false;
         removeButton.Visible = false;
 
@@ -113,9 +109,7 @@ sealed class AssignWindow : Form {
 
         macroTitle.Font = new Font("Segoe UI", 13f, FontStyle.Bold);
         macroTitle.Text = Tongue.T("Makros");
-        /// <summary>
-        /// Each macro is a toggle button; checking it puts the macro on the deck like a program.
-        /// </summary>
+        // Each macro is a toggle button; checking it puts the macro on the deck like a program.
         macroPanel.WrapContents = true;
         macroPanel.AutoScroll = false;
         macroPanel.BackColor = SystemColors.Control;
@@ -276,9 +270,7 @@ sealed class AssignWindow : Form {
             foreach (ListViewItem item in left.Items)
                 if ((string)item.Tag == order[i]) {
                     titles[i] = item.Text;
-                    /// <summary>
-                    /// The same cached copy the left column draws.
-                    /// </summary>
+                    // The same cached copy the left column draws.
                     if (list != null && item.ImageIndex >= 0 && item.ImageIndex < list.Images.Count) images[i] = list.Images[item.ImageIndex];
                     break;
                 }
@@ -297,17 +289,13 @@ sealed class AssignWindow : Form {
 
     static void PinTop(ListView list, int index) {
         if (index < 0 || index >= list.Items.Count) return;
-        /// <summary>
-        /// Setting TopItem can throw in some list states; the position is only a nicety.
-        /// </summary>
+        // Setting TopItem can throw in some list states; the position is only a nicety.
         try { list.TopItem = list.Items[index]; } catch { }
     }
 
     void OnLeftCheck(object sender, ItemCheckEventArgs e) {
-        /// <summary>
-        /// Not while building and not before the window has a handle: BeginInvoke below needs
-        /// one.
-        /// </summary>
+        // Not while building and not before the window has a handle: BeginInvoke below needs
+        // one.
         if (filling || !IsHandleCreated) return;
         string path = left.Items[e.Index].Tag as string;
         if (string.IsNullOrEmpty(path)) return;

@@ -70,9 +70,7 @@ sealed class KeyChord {
     public static bool Play(string path, string storage) {
         KeyChord chord = Parse(storage);
         if (chord == null) return false;
-        /// <summary>
-        /// On its own thread so a slow target never holds up the input reader.
-        /// </summary>
+        // On its own thread so a slow target never holds up the input reader.
         new System.Threading.Thread(() => { try { Front(path); chord.Run(); } catch { } }) { IsBackground = true }.Start();
         return true;
     }
