@@ -13,7 +13,7 @@ sealed class AssignWindow : Form {
     static readonly int[] gridRows = { 2, 3, 4, 3, 4, 5, 4, 5 };
 
     readonly ProgramBook book;
-    readonly System.Action push;
+    readonly Action push;
 
     /// <summary>
     /// Reused while it has not been disposed.
@@ -44,7 +44,7 @@ sealed class AssignWindow : Form {
     readonly PreviewPanel preview = new PreviewPanel();
     readonly ComboBox raster = new ComboBox();
 
-    public AssignWindow(ProgramBook book, System.Action push) {
+    public AssignWindow(ProgramBook book, Action push) {
         this.book = book;
         this.push = push;
         Font = new Font("Segoe UI", 11f);
@@ -122,12 +122,11 @@ sealed class AssignWindow : Form {
             box.Tag = macro.Id;
             box.AutoSize = true;
             box.Margin = new Padding(4);
-            CheckBox captured = box;
             box.CheckedChanged += (object a, EventArgs b) => {
                 if (filling) return;
-                book.Set((string)captured.Tag, captured.Checked);
+                book.Set((string)box.Tag, box.Checked);
                 push();
-                reveal = captured.Checked ? (string)captured.Tag : null;
+                reveal = box.Checked ? (string)box.Tag : null;
                 FillChosen();
             };
             macroBoxes.Add(box);
@@ -302,7 +301,7 @@ sealed class AssignWindow : Form {
         book.Set(path, e.NewValue == CheckState.Checked);
         reveal = e.NewValue == CheckState.Checked ? path : null;
         push();
-        BeginInvoke(new System.Action(FillChosen));
+        BeginInvoke(new Action(FillChosen));
     }
 
     void OnLeftMouse(object sender, MouseEventArgs e) {

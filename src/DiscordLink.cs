@@ -87,7 +87,7 @@ internal static class DiscordLink
             catch { }
             try
             {
-                if (!socket.ConnectAsync(new Uri("ws://127.0.0.1:" + port + "/?v=1&client_id=" + client), System.Threading.CancellationToken.None).Wait(1200) || socket.State != WebSocketState.Open) { socket.Dispose(); continue; }
+                if (!socket.ConnectAsync(new Uri("ws://127.0.0.1:" + port + "/?v=1&client_id=" + client), CancellationToken.None).Wait(1200) || socket.State != WebSocketState.Open) { socket.Dispose(); continue; }
                 return socket;
             }
             catch { socket.Dispose(); continue; }
@@ -102,7 +102,7 @@ internal static class DiscordLink
     private static Dictionary<string, object> Command(ClientWebSocket socket, string payload, string cmd, int seconds)
     {
         byte[] outBytes = Encoding.UTF8.GetBytes(payload);
-        try { socket.SendAsync(new ArraySegment<byte>(outBytes), WebSocketMessageType.Text, true, System.Threading.CancellationToken.None).Wait(2000); }
+        try { socket.SendAsync(new ArraySegment<byte>(outBytes), WebSocketMessageType.Text, true, CancellationToken.None).Wait(2000); }
         catch { return null; }
         DateTime until = DateTime.UtcNow.AddSeconds(seconds);
         while (DateTime.UtcNow < until)
@@ -116,7 +116,7 @@ internal static class DiscordLink
                 {
                     // The receive is bounded by the same deadline; on timeout the caller's finally
                     // aborts the socket.
-                    var receiving = socket.ReceiveAsync(new ArraySegment<byte>(buffer), System.Threading.CancellationToken.None);
+                    var receiving = socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
                     if (!receiving.Wait(Math.Max(0, (int)(until - DateTime.UtcNow).TotalMilliseconds))) return null;
                     part = receiving.Result;
                     if (part.MessageType == WebSocketMessageType.Close) return null;

@@ -48,7 +48,7 @@ internal static class Machine
             using (ManagementObjectCollection found = search.Get())
             foreach (ManagementBaseObject entry in found)
             {
-                double kelvin = Convert.ToDouble(((ManagementObject)entry)["CurrentTemperature"]);
+                double kelvin = Convert.ToDouble(entry["CurrentTemperature"]);
                 // Readings above 200 are taken as tenths of a kelvin, so 3132 becomes 40.05 °C.
                 double celsius = kelvin > 200.0 ? kelvin / 10.0 - 273.15 : kelvin;
                 // Keeps the hottest zone in a plausible 15..115 °C range, discarding placeholder

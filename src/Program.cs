@@ -25,7 +25,7 @@ internal static class Program
         // The named mutex is held for the whole run because the using block spans Application.Run;
         // createdNew is false when another process already owns the name, which is how a second
         // start is detected.
-        using (var controlled = new System.Threading.Mutex(true, "TippdeckBluetooth", out createdNew))
+        using (var controlled = new Mutex(true, "TippdeckBluetooth", out createdNew))
         {
             if (!createdNew)
             {

@@ -278,8 +278,7 @@ decks.Add(deck);
   }
 
   public string OrderMessage(string phone) {
-    string[] chosen = Chosen(phone);
-    return Build(chosen, null, null);
+    return Build(Chosen(phone), null, null);
   }
 
   public string NextIconMessage(string phone) {

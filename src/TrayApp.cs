@@ -275,12 +275,12 @@ internal sealed class TrayApp : ApplicationContext
             KeepRadio();
             if (Interlocked.Exchange(ref gaugeStarted, 1) == 0)
             {
-                var tick = new System.Threading.Thread(delegate()
+                var tick = new Thread(delegate()
                 {
                     int i = 0;
                     while (true)
                     {
-                        System.Threading.Thread.Sleep(250);
+                        Thread.Sleep(250);
                         i++;
                         if (clients == 0 || shareStats == 0)
                         {
@@ -356,7 +356,7 @@ internal sealed class TrayApp : ApplicationContext
             }
             catch { }
             int size = 20;
-            try { size = (int)client.MaxNotificationSize; } catch { }
+            try { size = client.MaxNotificationSize; } catch { }
             if (size < 20) { size = 20; }
             if (size > 517) { size = 517; }
             if (size < smallest) { smallest = size; }
@@ -373,9 +373,9 @@ internal sealed class TrayApp : ApplicationContext
         int epoch = Interlocked.Increment(ref programEpoch);
 
         // Bis 40 Byte eingehandelt sind, wartet die Sendung.
-        System.Threading.ThreadPool.QueueUserWorkItem(delegate
+        ThreadPool.QueueUserWorkItem(delegate
         {
-            System.Threading.Thread.Sleep(120);
+            Thread.Sleep(120);
             if (epoch != Volatile.Read(ref programEpoch))
             {
                 return;
@@ -387,7 +387,7 @@ internal sealed class TrayApp : ApplicationContext
                 {
                     break;
                 }
-                System.Threading.Thread.Sleep(40);
+                Thread.Sleep(40);
             }
             programs.RevokeLastIcon(phoneID);
             Reply(programs.OrderMessage(phoneID), true, epoch);
@@ -412,7 +412,7 @@ internal sealed class TrayApp : ApplicationContext
             }
             if (busy)
             {
-                System.Threading.Thread.Sleep(40);
+                Thread.Sleep(40);
                 continue;
             }
             string message = programs.NextIconMessage(phoneID);
@@ -651,7 +651,7 @@ internal sealed class TrayApp : ApplicationContext
             Reply(programs.OrderMessage(phoneID), true, epoch);
             Reply(WidgetBook.Shared.Json());
 
-            System.Threading.ThreadPool.QueueUserWorkItem(delegate { SendIcons(epoch); });
+            ThreadPool.QueueUserWorkItem(delegate { SendIcons(epoch); });
             return;
         }
 
