@@ -307,8 +307,8 @@ foreach (IconJob job in jobs) {
     // which means every current entry has been handled.
     if (sent.Contains(job.Cache)) continue;
     string data = "";
-DeskMacro made = DeskMacro.Find(job.Payload);
-if (made != null) data = made.Jpeg();
+DeskMacro macro = DeskMacro.Find(job.Payload);
+if (macro != null) data = macro.Jpeg();
 else if (job.Symbol.Length > 0) data = SymbolBook.Jpeg(job.Symbol);
     else if (File.Exists(job.File)) data = IconJpeg(job.File);
     // The job is recorded as sent before its picture is checked. An entry whose picture comes out
