@@ -176,17 +176,20 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
 
         public IAsyncOperation<IReadOnlyList<GattClientNotificationResult>> NotifyValueAsync(IBuffer value)
         {
-            byte[] piece = ((ByteBuffer)value).Bytes;
             var results = new List<GattClientNotificationResult>();
-            foreach (GattSubscribedClient client in SubscribedClients)
-                results.Add(new GattClientNotificationResult { Status = client.Take(piece) ? GattCommunicationStatus.Success : GattCommunicationStatus.Unreachable });
+            foreach (GattSubscribedClient client in SubscribedClients) results.Add(Notify(value, client));
             return AsyncOp<IReadOnlyList<GattClientNotificationResult>>.Done(results);
         }
 
         public IAsyncOperation<GattClientNotificationResult> NotifyValueAsync(IBuffer value, GattSubscribedClient client)
         {
-            bool taken = client.Take(((ByteBuffer)value).Bytes);
-            return AsyncOp<GattClientNotificationResult>.Done(new GattClientNotificationResult { Status = taken ? GattCommunicationStatus.Success : GattCommunicationStatus.Unreachable });
+            return AsyncOp<GattClientNotificationResult>.Done(Notify(value, client));
+        }
+
+        // One client's answer: Unreachable once its connection is gone.
+        static GattClientNotificationResult Notify(IBuffer value, GattSubscribedClient client)
+        {
+            return new GattClientNotificationResult { Status = client.Take(((ByteBuffer)value).Bytes) ? GattCommunicationStatus.Success : GattCommunicationStatus.Unreachable };
         }
 
         internal void Subscribe(GattSubscribedClient client, bool on)
