@@ -718,7 +718,7 @@ var root = new Dictionary<string, object> {
   static Bitmap CopyIcon(IntPtr hbitmap) {
     BitmapInfo info; GetObject(hbitmap, Marshal.SizeOf(typeof(BitmapInfo)), out info);
     if (info.Bits == IntPtr.Zero || info.BitsPixel != 32 || info.Width <= 0 || info.Height <= 0)
-      using (Image made = Image.FromHbitmap(hbitmap)) return new Bitmap(made);
+      using (Image shellImage = Image.FromHbitmap(hbitmap)) return new Bitmap(shellImage);
     var output = new Bitmap(info.Width, info.Height, PixelFormat.Format32bppArgb);
     var rect = new Rectangle(0, 0, output.Width, output.Height);
     var data = output.LockBits(rect, ImageLockMode.ReadWrite, PixelFormat.Format32bppArgb);
